@@ -163,6 +163,15 @@ public sealed class ManifestLauncher
     [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
 }
 
+/// <summary>Tema paketi kaydı; <see cref="Theme"/>, "themes" sözlüğünden gelirse anahtardan yazılır.</summary>
+public sealed class ManifestThemePack
+{
+    [JsonPropertyName("theme")] public int Theme { get; set; }
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
+    [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
+    [JsonPropertyName("version")] public string Version { get; set; } = "";
+}
+
 internal static class UrlRules
 {
     public static bool IsAllowed(string? url, bool requireHttps)

@@ -105,7 +105,7 @@ internal sealed class Downloader
                 // bozuk: temiz sayacı sayma, dosyayı sil, baştan
                 tracker.AddBytes(-new FileInfo(part).Length);
                 File.Delete(part);
-                last = new LauncherException(LauncherErrorCode.HashMismatch, $"sha256 {hash} != {f.Sha256}", file: f.Path);
+                last = new LauncherException(LauncherErrorCode.HashMismatch, $"sha256 {hash} != {f.Sha256}", filePath: f.Path);
                 // Three hash failures in a row end the loop early, so a persistently corrupt
                 // source does not use up every attempt.
                 if (hashFailures >= 3) throw last;
@@ -113,14 +113,14 @@ internal sealed class Downloader
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (LauncherException ex) when (ex.Code == LauncherErrorCode.DiskFull || (ex.Code == LauncherErrorCode.HashMismatch && hashFailures >= 3)) { throw; }
             catch (PermanentHttpError ph) { last = ph; if (attempt >= 2) break; }
-            catch (IOException io) when (FileIo.IsDiskFull(io)) { throw new LauncherException(LauncherErrorCode.DiskFull, io.Message, io, file: f.Path); }
+            catch (IOException io) when (FileIo.IsDiskFull(io)) { throw new LauncherException(LauncherErrorCode.DiskFull, io.Message, io, filePath: f.Path); }
             catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or LauncherException or UnauthorizedAccessException)
             { last = ex; }
         }
         // A specific launcher error, such as a hash mismatch, surfaces with its own code; anything
         // else becomes DownloadFailed.
         if (last is LauncherException le && le.Code != LauncherErrorCode.NetworkError) throw le;
-        throw new LauncherException(LauncherErrorCode.DownloadFailed, last?.Message, last, file: f.Path);
+        throw new LauncherException(LauncherErrorCode.DownloadFailed, last?.Message, last, filePath: f.Path);
     }
 
     /// <summary>Yeniden denemeler artan tıkanmayı aşsın diye giderek artan + küçük jitter.</summary>
@@ -200,7 +200,7 @@ internal sealed class Downloader
                 // written.
                 if (wrote < f.Size) throw new IOException($"bağlantı erken kapandı ({wrote}/{f.Size})");
             }
-            catch (IOException io) when (FileIo.IsDiskFull(io)) { throw new LauncherException(LauncherErrorCode.DiskFull, io.Message, io, file: f.Path); }
+            catch (IOException io) when (FileIo.IsDiskFull(io)) { throw new LauncherException(LauncherErrorCode.DiskFull, io.Message, io, filePath: f.Path); }
             finally { ArrayPool<byte>.Shared.Return(buf); }
         }
     }

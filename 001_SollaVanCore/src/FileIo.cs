@@ -28,11 +28,11 @@ internal static class FileIo
     {
         // An already classified error passes through unchanged, so its original code is kept.
         if (e is LauncherException le) return le;
-        if (IsDiskFull(e)) return new(LauncherErrorCode.DiskFull, e.Message, e, file: rel);
-        if (IsLocked(e)) return new(LauncherErrorCode.FileLocked, e.Message, e, file: rel);
-        if (e is UnauthorizedAccessException) return new(LauncherErrorCode.AccessDenied, e.Message, e, file: rel);
-        if (e is PathTooLongException) return new(LauncherErrorCode.GameFolderInvalid, e.Message, e, file: rel);
-        return new(LauncherErrorCode.Unknown, e.Message, e, file: rel);
+        if (IsDiskFull(e)) return new(LauncherErrorCode.DiskFull, e.Message, e, filePath: rel);
+        if (IsLocked(e)) return new(LauncherErrorCode.FileLocked, e.Message, e, filePath: rel);
+        if (e is UnauthorizedAccessException) return new(LauncherErrorCode.AccessDenied, e.Message, e, filePath: rel);
+        if (e is PathTooLongException) return new(LauncherErrorCode.GameFolderInvalid, e.Message, e, filePath: rel);
+        return new(LauncherErrorCode.Unknown, e.Message, e, filePath: rel);
     }
 
     /// <summary>Kilit/erişim hatalarını kısa aralıklarla window boyunca bekleyerek yeniden dener.</summary>
@@ -86,7 +86,7 @@ internal static class FileIo
             // fails immediately instead of being retried.
             if (File.Exists(dest)) ClearReadOnly(dest);
             else if (Directory.Exists(dest))
-                throw new LauncherException(LauncherErrorCode.GameFolderInvalid, "dosya yerinde klasör var", file: rel);
+                throw new LauncherException(LauncherErrorCode.GameFolderInvalid, "dosya yerinde klasör var", filePath: rel);
             File.Move(tmp, dest, overwrite: true);
         }, window, rel, ct);
 

@@ -59,7 +59,7 @@ public static class GameLauncher
             // rather than a failure.
             DeleteTicket(gameFolder);
             // ERROR_CANCELLED (1223): kullanıcı UAC'ı reddetti.
-            throw new LauncherException(ex.NativeErrorCode == 1223 ? LauncherErrorCode.UserCancelled : LauncherErrorCode.GameStartFailed, ex.Message, ex);
+            throw new LauncherException(ex.NativeErrorCode == 1223 ? LauncherErrorCode.Cancelled : LauncherErrorCode.GameStartFailed, ex.Message, ex);
         }
         catch (LauncherException) { DeleteTicket(gameFolder); throw; }
     }

@@ -84,7 +84,7 @@ public sealed class SelfUpdater
         catch (Exception e)
         {
             TryDelete(dest);   // inmiş ama kullanılmayacak .new.exe her güncellemede birikiyordu
-            throw new LauncherException(e is UnauthorizedAccessException ? LauncherErrorCode.DiskAccessDenied : LauncherErrorCode.SelfUpdateFailed, e.Message, e);
+            throw new LauncherException(e is UnauthorizedAccessException ? LauncherErrorCode.AccessDenied : LauncherErrorCode.SelfUpdateFailed, e.Message, e);
         }
         try { File.Move(dest, exe); }
         catch (Exception e)
@@ -152,7 +152,7 @@ public sealed class SelfUpdater
 
             // The hash is taken from the file on disk after the stream is closed, so it covers
             // exactly the bytes that will be moved into place.
-            var got = await FileHasher.Sha256Async(part, ct: ct).ConfigureAwait(false);
+            var got = await FileHasher.Sha256Async(part, null, ct).ConfigureAwait(false);
             if (!string.Equals(got, sha256, StringComparison.OrdinalIgnoreCase))
                 throw new LauncherException(LauncherErrorCode.SelfUpdateFailed, "sha256 tutmuyor");
 
@@ -166,7 +166,7 @@ public sealed class SelfUpdater
             // cancellation pass through unchanged in the next clause, and both paths remove the
             // partial file.
             TryDelete(part);
-            throw new LauncherException(e is UnauthorizedAccessException ? LauncherErrorCode.DiskAccessDenied : LauncherErrorCode.SelfUpdateFailed, e.Message, e);
+            throw new LauncherException(e is UnauthorizedAccessException ? LauncherErrorCode.AccessDenied : LauncherErrorCode.SelfUpdateFailed, e.Message, e);
         }
         catch { TryDelete(part); throw; }
         finally { tracker.FileDone(); tracker.Report(force: true); }

@@ -54,7 +54,7 @@ public sealed class ThemePackInstaller
         // The hash is checked against the signed manifest entry, not against the hash in the
         // config; Trusted has already required the two to match.
         if (!string.Equals(got, entry.Sha256, StringComparison.OrdinalIgnoreCase))
-            throw new LauncherException(LauncherErrorCode.HashMismatch, "tema paketi sha256 tutmadı", url: url);
+            throw new LauncherException(LauncherErrorCode.HashMismatch, "tema paketi sha256 tutmadı", filePath: url);
 
         // AÇ: {cacheRoot}/ltema{N}-{8hex}/ — atomik (geçici dizine aç, sonunda taşı).
         Directory.CreateDirectory(cacheRoot);

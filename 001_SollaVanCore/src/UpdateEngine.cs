@@ -512,7 +512,7 @@ public sealed class UpdateEngine : IDisposable
                 ex as LauncherException
                 ?? (ex is OperationCanceledException or TimeoutException or HttpRequestException
                         ? new LauncherException(LauncherErrorCode.NetworkError, ex.Message, ex)
-                        : FileIo.Classify(ex));
+                        : FileIo.Classify(ex, null));
             SetStatus(LauncherPhase.Failed);
             Raise(() => ErrorOccurred?.Invoke(this, new LauncherErrorEventArgs(le)));
             // When the caught exception already was a LauncherException, the bare rethrow keeps
