@@ -72,17 +72,17 @@ namespace SollaVan.App.Engine
         {
             var phase = p.Phase switch
             {
-                LauncherPhase.Connecting => EnginePhase.Connecting,
-                LauncherPhase.Verifying => EnginePhase.Verifying,
-                LauncherPhase.Applying => EnginePhase.Applying,
+                LauncherPhase.FetchingManifest => EnginePhase.Connecting,
+                LauncherPhase.Scanning => EnginePhase.Verifying,
+                LauncherPhase.Quarantining => EnginePhase.Applying,
                 LauncherPhase.Downloading => EnginePhase.Downloading,
-                LauncherPhase.SelfUpdate => EnginePhase.SelfUpdate,
+                LauncherPhase.SelfUpdating => EnginePhase.SelfUpdate,
                 LauncherPhase.LoggingIn => EnginePhase.LoggingIn,
                 LauncherPhase.Launching => EnginePhase.Launching,
                 _ => EnginePhase.Verifying,
             };
             // Taşıma sürerken Applying/SelfUpdate fazları Migrating olarak gösterilir.
-            if (_migrating && (p.Phase == LauncherPhase.Applying || p.Phase == LauncherPhase.SelfUpdate)) phase = EnginePhase.Migrating;
+            if (_migrating && (p.Phase == LauncherPhase.Quarantining || p.Phase == LauncherPhase.SelfUpdating)) phase = EnginePhase.Migrating;
             Progress?.Invoke(new EngineProgress(phase, p.BytesDone, p.BytesTotal, p.BytesPerSecond, p.FilesDone, p.FilesTotal, p.CurrentFile));
         }
 
@@ -137,7 +137,7 @@ namespace SollaVan.App.Engine
             catch (LauncherException ex) when (ex.Code == LauncherErrorCode.Cancelled)
             { throw new OperationCanceledException(); }
             catch (LauncherException ex)
-            { return new CheckResult(false, 0, 0, null, false, ex.Code == LauncherErrorCode.NoConnection ? "net" : ex.GetUserMessage(CoreLang)); }
+            { return new CheckResult(false, 0, 0, null, false, ex.Code == LauncherErrorCode.NetworkError ? "net" : ex.GetUserMessage(CoreLang)); }
         }
 
         /// <summary>Kalıcı launcher ayarları (oyun klasörü, göç denemeleri, yerleşim özeti).</summary>
@@ -296,7 +296,7 @@ namespace SollaVan.App.Engine
                 // A run that still leaves the game unlaunchable is reported as an
                 // incomplete-install error.
                 if (!r.After.CanLaunch)
-                    throw new InvalidOperationException(Messages.Error(LauncherErrorCode.Incomplete, CoreLang));
+                    throw new InvalidOperationException(Messages.Error(LauncherErrorCode.CriticalFilesInvalid, CoreLang));
             }
             catch (LauncherException ex) { throw new InvalidOperationException(ex.GetUserMessage(CoreLang), ex); }
         }

@@ -307,10 +307,10 @@ public sealed class MainViewModel : ObservableObject
         // A total of zero or less makes the bar indeterminate and avoids dividing by zero. The
         // ratio is clamped in case done bytes briefly pass the total.
         Progress = p.TotalBytes > 0 ? Math.Clamp((double)p.DoneBytes / p.TotalBytes, 0, 1) : 0;
-        // In the Checking and Resuming phases the whole text set is rebuilt, including the button
+        // In the Verifying and Downloading phases the whole text set is rebuilt, including the button
         // label. Other phases only refresh the stats and chips, which is cheaper on frequent
         // ticks.
-        if (p.Phase is EnginePhase.Checking or EnginePhase.Resuming) RefreshTexts();
+        if (p.Phase is EnginePhase.Verifying or EnginePhase.Downloading) RefreshTexts();
         else { StatsText = BuildStats(); BuildChips(); }
         SetPhase(p.Phase switch
         {

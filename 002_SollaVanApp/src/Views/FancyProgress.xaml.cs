@@ -211,7 +211,7 @@ public partial class FancyProgress : UserControl
         Canvas.SetTop(Streak, (FillArea.ActualHeight - Streak.Height) / 2);
         // The streak shows only while fetching and strictly between 1% and 99.9%, so it hides at
         // empty and full.
-        bool active = vm != null && vm.State == AppState.Fetching && vm.Progress > 0.01 && vm.Progress < 0.999;
+        bool active = vm != null && vm.State == MainState.Busy && vm.Progress > 0.01 && vm.Progress < 0.999;
         Streak.Opacity = active ? 1 : 0;
     }
     private double DisplaySize(ImageSource? i)

@@ -247,7 +247,7 @@ public partial class MainWindow : Window
             case OnPlayAction.Minimize: WindowState = WindowState.Minimized; break;
             case OnPlayAction.Tray: HideToTray(); break;
             case OnPlayAction.Close: Close(); break;
-            case OnPlayAction.None: break;
+            case OnPlayAction.KeepOpen: break;
         }
     }
 
