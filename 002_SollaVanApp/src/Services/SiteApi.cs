@@ -8,7 +8,7 @@ namespace SollaVan.App.Services;
 
 public sealed record NewsItem(string Title, string? ShortTitle, string? Date, string? Image, string? Url);
 
-/// <summary>Site API'si: haberler ve sunucu durumu (PROTOCOL.md). Hata olursa boş liste / null döner.</summary>
+/// <summary>Site API'si: haberler ve sunucu durumu (docs/PROTOCOL.md). Hata olursa boş liste / null döner.</summary>
 public sealed class SiteApi
 {
     private readonly HttpClient _http;
