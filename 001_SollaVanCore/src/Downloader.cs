@@ -87,9 +87,9 @@ internal sealed class Downloader
             try
             {
                 long have = File.Exists(part) ? new FileInfo(part).Length : 0;
-                // An oversized part cannot be resumed; its bytes were credited earlier, so they
-                // are taken back before the delete.
-                if (have > f.Size) { tracker.AddBytes(-have); File.Delete(part); have = 0; }
+                // An oversized part cannot be resumed; its bytes were never credited up front, so
+                // it is only deleted.
+                if (have > f.Size) { File.Delete(part); have = 0; }
                 if (f.Size == 0)
                 {
                     // An empty file is written directly and no request is made, since a range
@@ -114,7 +114,7 @@ internal sealed class Downloader
             catch (LauncherException ex) when (ex.Code == LauncherErrorCode.DiskFull || (ex.Code == LauncherErrorCode.HashMismatch && hashFailures >= 3)) { throw; }
             catch (PermanentHttpError ph) { last = ph; if (attempt >= 2) break; }
             catch (IOException io) when (FileIo.IsDiskFull(io)) { throw new LauncherException(LauncherErrorCode.DiskFull, io.Message, io, filePath: f.Path); }
-            catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or LauncherException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is HttpRequestException or IOException or OperationCanceledException or LauncherException or UnauthorizedAccessException or TransientHttpError or TimeoutException)
             { last = ex; }
         }
         // A specific launcher error, such as a hash mismatch, surfaces with its own code; anything

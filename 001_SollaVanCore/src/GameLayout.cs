@@ -152,7 +152,8 @@ public static class LayoutMigrator
     static int MoveOne(FileSystemInfo e, string target, CancellationToken ct)
     {
         // IO and access errors are retried up to 10 times, 300 ms apart, so brief locks can clear;
-        // the 11th failure propagates.
+        // the 11th failure propagates. A merge into an existing folder is not retried again, since
+        // each of its entries has already used its own retries.
         for (int attempt = 0; ; attempt++)
         {
             try
@@ -176,7 +177,7 @@ public static class LayoutMigrator
                 File.Move(e.FullName, target, true); // same volume: atomic rename
                 return 1;
             }
-            catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 10)
+            catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < 10 && !(e is DirectoryInfo && Directory.Exists(target)))
             {
                 ct.ThrowIfCancellationRequested();
                 Thread.Sleep(300);

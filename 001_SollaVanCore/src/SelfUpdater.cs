@@ -160,11 +160,11 @@ public sealed class SelfUpdater
             // .new.exe from an earlier attempt.
             File.Move(part, dest, overwrite: true);
         }
-        catch (Exception e) when (e is not LauncherException && e is not OperationCanceledException)
+        catch (Exception e) when (e is not LauncherException && !(e is OperationCanceledException && ct.IsCancellationRequested))
         {
-            // Unexpected errors are wrapped into LauncherException; launcher errors and
-            // cancellation pass through unchanged in the next clause, and both paths remove the
-            // partial file.
+            // Unexpected errors, a stall among them, are wrapped into LauncherException; launcher
+            // errors and the caller's cancellation pass through unchanged in the next clause, and
+            // both paths remove the partial file.
             TryDelete(part);
             throw new LauncherException(e is UnauthorizedAccessException ? LauncherErrorCode.AccessDenied : LauncherErrorCode.SelfUpdateFailed, e.Message, e);
         }

@@ -78,7 +78,7 @@ public sealed class ThemePackInstaller
     }
 
     private static readonly HashSet<string> AllowedExt = new(StringComparer.OrdinalIgnoreCase)
-        { ".png", ".jpg", ".jpeg", ".json", ".txt" };     // resource pack + görseller + meta
+        { ".png", ".jpg", ".jpeg", ".json", ".txt", ".mcmeta" };     // resource pack + görseller + meta
 
     /// <summary>Zip'i güvenli yol politikasıyla aç. ltema{N}/ önekli yollar soyulur (ltema{N}/pack.mcmeta → pack.mcmeta).
     /// Politika: SafePath.TryNormalize + hedef dizin dışına çıkış kontrolü + toplam boyut tavanı + giriş sayısı.</summary>

@@ -164,7 +164,7 @@ public sealed class CoreJobTests : IDisposable
     [Fact]
     public async Task Theme_pack_from_the_signed_manifest_is_unpacked_once()
     {
-        var zip = Zip(("ltema4/arkaplan.png", "png"), ("ltema4/readme.exe", "skipped"));
+        var zip = Zip(("ltema4/arkaplan.png", "png"), ("ltema4/pack.mcmeta", "{}"), ("ltema4/readme.exe", "skipped"));
         var url = _w.Serve("tema4.zip", zip);
         _w.Publish(m => m["themes"] = new JsonObject { ["4"] = new JsonObject { ["url"] = url, ["sha256"] = World.Sha(zip), ["version"] = "7" } });
         _w.Http.Api = (req, _) => req.RequestUri!.AbsolutePath.EndsWith("/config")
@@ -177,6 +177,7 @@ public sealed class CoreJobTests : IDisposable
 
         Assert.Equal(ThemePackInstaller.FolderName(4, World.Sha(zip)), Path.GetFileName(dir));
         Assert.Equal("png", File.ReadAllText(Path.Combine(dir, "arkaplan.png")));
+        Assert.Equal("{}", File.ReadAllText(Path.Combine(dir, "pack.mcmeta")));
         Assert.False(File.Exists(Path.Combine(dir, "readme.exe")));
         _w.Http.Static.Remove(url);
         Assert.Equal(dir, await e.Themes.EnsureAsync(m, cfg!, Path.Combine(_w.Dir, "themes")));

@@ -137,6 +137,28 @@ public sealed class CoreRuleTests : IDisposable
     }
 
     [Fact]
+    public async Task Downloads_retry_busy_answers_and_stalls()
+    {
+        _w.Publish();
+        int busy = 0, stalled = 0;
+        _w.Http.Api = (req, _) =>
+            req.RequestUri!.AbsolutePath.EndsWith("/lib/util.txt") && Interlocked.Increment(ref busy) == 1
+                ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
+            : req.RequestUri!.AbsolutePath.EndsWith("/readme.txt") && Interlocked.Increment(ref stalled) == 1
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new System.IO.Pipelines.Pipe().Reader.AsStream()) }
+            : null;
+        var o = _w.Options();
+        o.StallTimeout = TimeSpan.FromMilliseconds(200);
+        using var e = new UpdateEngine(o) { InstallUserFonts = false };
+
+        var r = await e.InstallAsync(_w.Game);
+
+        Assert.True(r.After.CanLaunch);
+        Assert.Equal(("lib util", "readme"), (File.ReadAllText(_w.GamePath("lib/util.txt")), File.ReadAllText(_w.GamePath("readme.txt"))));
+        Assert.Equal((2, 2), (busy, stalled));
+    }
+
+    [Fact]
     public async Task Quick_verify_becomes_full_once_the_interval_has_passed()
     {
         _w.Publish();
