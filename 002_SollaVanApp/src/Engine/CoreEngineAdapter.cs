@@ -176,10 +176,11 @@ namespace SollaVan.App.Engine
             Progress?.Invoke(new EngineProgress(EnginePhase.Migrating, 0, 0));
             _migrating = true;
             var dataDir = _e.Options.ResolvedDataDirectory;
-            // Migration runs on the thread pool; the flag is reset only on success, so an
-            // exception leaves it set.
-            var r = await Task.Run(() => LayoutMigrator.Prepare(root, old, detected, m, dataDir, _sink, ct), ct);
-            _migrating = false;
+            // Migration runs on the thread pool; the flag is reset whether it succeeds, throws or
+            // is cancelled.
+            LayoutResult r;
+            try { r = await Task.Run(() => LayoutMigrator.Prepare(root, old, detected, m, dataDir, _sink, ct), ct); }
+            finally { _migrating = false; }
             LastLayout = r;
             GameDirectory = r.GameDir;
             if (Settings is { } s)
@@ -251,7 +252,8 @@ namespace SollaVan.App.Engine
             var tmp = Path.Combine(Path.GetTempPath(), "TelderenMT2-goc");
             string installer;
             try { installer = await _e.DownloadInstallerAsync(tmp, _sink, ct); }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (OperationCanceledException) { _migrating = false; throw; }
+            catch (Exception ex)
             {
                 _migrating = false;
                 Settings.Layout = $"goc-hata {DateTime.Now:yyyy-MM-dd HH:mm} {ex.Message}";
@@ -366,6 +368,7 @@ namespace SollaVan.App.Engine
         {
             try
             {
+                _game?.Dispose();
                 _game = System.Diagnostics.Process.GetProcessById(pid);
                 _game.EnableRaisingEvents = true;
                 _game.Exited += (_, _) => GameExited?.Invoke();

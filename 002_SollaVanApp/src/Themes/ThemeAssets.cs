@@ -261,13 +261,14 @@ public sealed class ThemeAssets
         return sonuc;
     }
 
-    private static BitmapSource? FromFile(string? dir, string name)
+    private BitmapSource? FromFile(string? dir, string name)
     {
         if (dir is null) return null;
         var p = Path.Combine(dir, name);
         if (!File.Exists(p)) return null;
-        using var fs = File.OpenRead(p);
-        return Decode(fs);
+        // Bozuk/okunamayan dosya uyarı bırakır; arama sıradaki kaynağa geçer.
+        try { using var fs = File.OpenRead(p); return Decode(fs); }
+        catch (Exception ex) { Warnings.Add($"{name}: okunamadı ({ex.Message})"); return null; }
     }
 
     // ---------------------------------------------------------------- gömülü

@@ -35,7 +35,8 @@ public sealed class FitText : Decorator
         TextElement.FontFamilyProperty.AddOwner(typeof(FitText));
 
     public static readonly DependencyProperty ForegroundProperty =
-        TextElement.ForegroundProperty.AddOwner(typeof(FitText));
+        TextElement.ForegroundProperty.AddOwner(typeof(FitText),
+            new FrameworkPropertyMetadata((d, e) => ((FitText)d)._t.Foreground = e.NewValue as Brush));
 
     public FitText() => Child = _t;
     public string Text { get => (string)GetValue(TextProperty); set => SetValue(TextProperty, value); }
@@ -46,9 +47,10 @@ public sealed class FitText : Decorator
     protected override Size MeasureOverride(Size avail)
     {
         _t.FontFamily = FontFamily; _t.Foreground = Foreground;
-        // An earlier two-line pass leaves a height cap; it is cleared so a wider layout can grow
-        // again.
+        // An earlier two-line pass leaves a height cap and a small block line height; both are
+        // cleared so a wider layout can grow again.
         _t.ClearValue(MaxHeightProperty);
+        _t.ClearValue(TextBlock.LineStackingStrategyProperty); _t.ClearValue(TextBlock.LineHeightProperty);
         double full = FontSize;
         // The 0.01 slack keeps the smallest step despite floating error: 14 at 0.75 tries 14, 13.5
         // … 10.5.

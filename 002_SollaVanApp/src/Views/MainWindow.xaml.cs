@@ -23,6 +23,7 @@ public partial class MainWindow : Window
     TrayIcon? _tray;
     Point _parallaxTarget;
     Point _parallaxNow;
+    EventHandler? _frame;
 
     [DllImport("dwmapi.dll", PreserveSig = true)]
     static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
@@ -110,8 +111,8 @@ public partial class MainWindow : Window
         BgScale.BeginAnimation(ScaleTransform.ScaleXProperty, zoom);
         BgScale.BeginAnimation(ScaleTransform.ScaleYProperty, zoom);
 
-        // These handlers are added on each call and never removed, so StartAmbient must run only
-        // once.
+        // The mouse handler is added on each call and never removed, so StartAmbient must run only
+        // once; StopAmbient detaches the per-frame one.
         Root.MouseMove += (_, ev) =>
         {
             var p = ev.GetPosition(Root);
@@ -119,7 +120,7 @@ public partial class MainWindow : Window
             // -11, at the bottom Y is -7. Max(1, ...) avoids dividing by zero before layout.
             _parallaxTarget = new Point((p.X / Math.Max(1, Root.ActualWidth) - .5) * -22, (p.Y / Math.Max(1, Root.ActualHeight) - .5) * -14);
         };
-        CompositionTarget.Rendering += (_, _) =>
+        CompositionTarget.Rendering += _frame = (_, _) =>
         {
             // Each frame moves 6% of the remaining distance, so the background eases toward the
             // target and never overshoots.
@@ -137,6 +138,7 @@ public partial class MainWindow : Window
         // Passing null removes the zoom animation and returns the scale to its base value.
         BgScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
         BgScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+        CompositionTarget.Rendering -= _frame;
         // Clearing children removes the particles, but their animations' Completed handlers may
         // still reschedule detached ellipses.
         Particles.Children.Clear();

@@ -30,17 +30,13 @@ public partial class RegisterForm : UserControl
         RegGrid.Columns = narrow ? 1 : 2;
         RegHint.Visibility = narrow ? Visibility.Collapsed : Visibility.Visible;
         RegSub.Visibility = Compact ? Visibility.Collapsed : Visibility.Visible;
-        // Outside compact mode the method stops here, so labels hidden and placeholders set
-        // earlier stay that way and the button keeps its current dock.
-        if (!Compact) return;
-        // Dar tek sütun: etiket yerine yer tutucu
+        // Dar tek sütun: etiket yerine yer tutucu; compact kapanınca etiketler ve düğme yerine döner
         foreach (var card in RegGrid.Children.OfType<StackPanel>())
-            if (card.Children.Count >= 2 && card.Children[0] is TextBlock lbl) { lbl.Visibility = Visibility.Collapsed; Ui.SetPlaceholder(card.Children[1], lbl.Text); }
-        // In compact mode narrow is always true, so the right-dock branches here and below are
-        // only defaults.
-        DockPanel.SetDock(SubmitBtn, narrow ? Dock.Bottom : Dock.Right);
-        SubmitBtn.HorizontalAlignment = narrow ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
-        SubmitBtn.Margin = narrow ? new Thickness(0, 8, 0, 0) : new Thickness(10, 0, 0, 0);
+            if (card.Children.Count >= 2 && card.Children[0] is TextBlock lbl) { lbl.Visibility = Compact ? Visibility.Collapsed : Visibility.Visible; Ui.SetPlaceholder(card.Children[1], Compact ? lbl.Text : ""); }
+        // Outside compact mode the button goes back to the right dock it has in the markup.
+        DockPanel.SetDock(SubmitBtn, Compact ? Dock.Bottom : Dock.Right);
+        SubmitBtn.HorizontalAlignment = Compact ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
+        SubmitBtn.Margin = Compact ? new Thickness(0, 8, 0, 0) : new Thickness(10, 0, 0, 0);
     }
 
     private void OnVisible(object s, DependencyPropertyChangedEventArgs e)
