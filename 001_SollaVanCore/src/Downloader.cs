@@ -8,7 +8,7 @@ internal sealed class Downloader
     private readonly LauncherOptions _o;
     public Downloader(HttpClient http, LauncherOptions o) { _http = http; _o = o; }
 
-    public static string TempDir(string root) => Path.Combine(root, ".telderen", "tmp");
+    public static string TempDir(string root) => Path.Combine(root, LauncherInfo.WorkDirName, "tmp");
     /// <summary>
     /// The part name combines the expected hash with the first 12 hex chars of the hash of the
     /// lowercased path, so two entries with the same content but different paths never share a part

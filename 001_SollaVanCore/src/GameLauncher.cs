@@ -66,7 +66,7 @@ public static class GameLauncher
 
     public static void WriteTicket(string gameFolder, string ticketHex)
     {
-        var path = Path.Combine(gameFolder, "telderen.lt");
+        var path = Path.Combine(gameFolder, LauncherInfo.TicketFileName);
         try
         {
             // Write to a temp file, then move over the target, so the game never reads a
@@ -78,14 +78,14 @@ public static class GameLauncher
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            throw FileIo.Classify(ex, "telderen.lt");
+            throw FileIo.Classify(ex, LauncherInfo.TicketFileName);
         }
     }
 
     public static void DeleteTicket(string gameFolder)
     {
         // Best effort: a missing or locked ticket file is ignored.
-        try { File.Delete(Path.Combine(gameFolder, "telderen.lt")); } catch { }
+        try { File.Delete(Path.Combine(gameFolder, LauncherInfo.TicketFileName)); } catch { }
     }
 
     [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, bool inherit, int pid);

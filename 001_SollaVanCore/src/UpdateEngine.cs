@@ -154,14 +154,14 @@ public sealed class UpdateEngine : IDisposable
         Run(async () =>
         {
             Manifest m = this.Manifest ?? await FetchManifestAsync(ct).ConfigureAwait(false);
-            ManifestLauncher insV =
+            ManifestLauncher installer =
                 m.Installer ?? throw new LauncherException(LauncherErrorCode.SelfUpdateFailed, "manifestte kurulum programı yok");
             Directory.CreateDirectory(destDir);
             string fileNameVersion =
-                VersionUtil.TryParse(insV.Version, out Version? insParsed) ? insParsed.ToString(3) : "x";
+                VersionUtil.TryParse(installer.Version, out Version? insParsed) ? insParsed.ToString(3) : "x";
             string dest = Path.Combine(destDir, $"TelderenMT2-Kurulum-{fileNameVersion}.exe");
             SetStatus(LauncherPhase.SelfUpdating);
-            await this.SelfUpdater.DownloadVerifiedAsync(insV.Url, insV.Sha256, dest, progress, ct).ConfigureAwait(false);
+            await this.SelfUpdater.DownloadVerifiedAsync(installer.Url, installer.Sha256, dest, progress, ct).ConfigureAwait(false);
             return dest;
         }, ct);
 
@@ -203,8 +203,8 @@ public sealed class UpdateEngine : IDisposable
             }
             SetStatus(LauncherPhase.LoggingIn);
             LaunchTicket ticket = await Auth.GetTicketAsync(check.GameVersion, v.FilesDigest, Language, ct).ConfigureAwait(false);
-            int exit = await LaunchCoreAsync(ticket, v, ct).ConfigureAwait(false);
-            return new PlayResult(exit, v, repaired);
+            int processId = await LaunchCoreAsync(ticket, v, ct).ConfigureAwait(false);
+            return new PlayResult(processId, v, repaired);
         }, ct);
 
     /// <summary>Eski imza — hesap/şifre anonim (bu sürümde kullanılmaz).</summary>
@@ -426,9 +426,9 @@ public sealed class UpdateEngine : IDisposable
         }
         SetStatus(LauncherPhase.Launching);
         await ServerStatusFile.TryWriteAsync(_http, Options, root, ct).ConfigureAwait(false);
-        int exit = await GameLauncher.LaunchAsync(root, m, ticket, ct).ConfigureAwait(false);
+        int processId = await GameLauncher.LaunchAsync(root, m, ticket, ct).ConfigureAwait(false);
         SetStatus(LauncherPhase.Done);
-        return exit;
+        return processId;
     }
 
     private static void CleanTemp(string root, Manifest m)
@@ -518,7 +518,7 @@ public sealed class UpdateEngine : IDisposable
             // When the caught exception already was a LauncherException, the bare rethrow keeps
             // its original stack trace. Only wrapped or classified errors are thrown as new
             // objects.
-            if ((object)le == ex)
+            if (le == ex)
             {
                 throw;
             }

@@ -8,7 +8,7 @@ using SollaVan.Core;
 
 namespace SollaVan.App.Engine
 {
-    /// <summary>Çekirdek motoru ILauncherEngine'e bağdaştırır (CA-8).</summary>
+    /// <summary>Çekirdek motoru ILauncherEngine'e bağdaştırır.</summary>
     public sealed class CoreEngineAdapter : ILauncherEngine
     {
         private readonly UpdateEngine _e;
@@ -95,7 +95,7 @@ namespace SollaVan.App.Engine
                 var c = await _e.CheckAsync(_sink, ct);
                 if (c.LauncherUpdate.Available)
                 {
-                    // Yeni sürüm indirilir, ardından bu örnek kapanır (CA-8).
+                    // Yeni sürüm indirilir, ardından bu örnek kapanır.
                     await _e.UpdateLauncherAsync(_sink, ct);
                     ReleaseSingleInstance?.Invoke();
                     // Shutdown must run on the WPF dispatcher; the single-instance lock is

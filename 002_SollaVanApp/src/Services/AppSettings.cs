@@ -66,7 +66,7 @@ namespace SollaVan.App.Services
         {
             // Out-of-range stored values read as 3 but are not rewritten; the setter stores any
             // value as given.
-            get { var t = Core.Theme; return t is < 1 or > 5 ? 3 : Core.Theme; }
+            get { var t = Core.Theme; return t is < 1 or > 5 ? 3 : t; }
             set => Core.Theme = value;
         }
         /// <summary>Sunucunun seçtiği tema için indirilmiş paketin sha256'sı.</summary>

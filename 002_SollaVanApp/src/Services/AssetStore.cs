@@ -35,9 +35,8 @@ namespace SollaVan.App.Services
             BitmapSource? bmp = null;
             try
             {
-                var onDisk = Path.Combine(AppContext.BaseDirectory, "assets",
+                var path = Path.Combine(AppContext.BaseDirectory, "assets",
                     name.Replace('/', Path.DirectorySeparatorChar));
-                var path = onDisk;
                 // A file next to the app overrides the embedded copy of the same name.
                 if (File.Exists(path))
                 {

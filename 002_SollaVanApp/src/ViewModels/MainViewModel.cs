@@ -224,7 +224,7 @@ public sealed class MainViewModel : ObservableObject
                 Raise(nameof(MainEnabled));
                 Raise(nameof(IsReady));
                 Raise(nameof(PlayTag));
-                CommandManager_Invalidate();
+                InvalidateCommands();
             }
         }
     }
@@ -1002,6 +1002,6 @@ public sealed class MainViewModel : ObservableObject
     public string VersionText =>
         Loc.I.F("settings.version", typeof(MainViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");
 
-    private static void CommandManager_Invalidate() =>
+    private static void InvalidateCommands() =>
         System.Windows.Input.CommandManager.InvalidateRequerySuggested();
 }

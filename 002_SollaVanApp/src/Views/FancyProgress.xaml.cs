@@ -113,16 +113,16 @@ public partial class FancyProgress : UserControl
 
         var theme = Vm?.Theme;
         bool hasFill = theme?.Get("ilerleme_dolgu.png") != null;
-        bool hasPulOnce = theme?.Get("ilerleme_dolgu_pul.png") != null;
+        bool hasScaleImage = theme?.Get("ilerleme_dolgu_pul.png") != null;
 
         // The tiled scale fill wins only if it is asked for and its image exists; otherwise the
         // 9-slice image is used, and the vector gradient is the last resort. Exactly one of the
         // three is visible.
-        ScaleFill.Visibility = (Scales && hasPulOnce) ? Visibility.Visible : Visibility.Collapsed;
-        FillImg.Visibility = (!(Scales && hasPulOnce) && hasFill) ? Visibility.Visible : Visibility.Collapsed;
-        VecFill.Visibility = (!(Scales && hasPulOnce) && !hasFill) ? Visibility.Visible : Visibility.Collapsed;
+        ScaleFill.Visibility = (Scales && hasScaleImage) ? Visibility.Visible : Visibility.Collapsed;
+        FillImg.Visibility = (!(Scales && hasScaleImage) && hasFill) ? Visibility.Visible : Visibility.Collapsed;
+        VecFill.Visibility = (!(Scales && hasScaleImage) && !hasFill) ? Visibility.Visible : Visibility.Collapsed;
 
-        if (hasFill && !(Scales && hasPulOnce))
+        if (hasFill && !(Scales && hasScaleImage))
         {
             // The image fill is inset by 30% of BarHeight top and bottom and 35% at the sides; at
             // BarHeight 26 that is 7.8 and 9.1.

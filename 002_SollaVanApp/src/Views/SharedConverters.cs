@@ -174,14 +174,12 @@ public sealed class NullVisConverter : IValueConverter
 public sealed class LevelTextBrushConverter : IValueConverter
 {
     static SolidColorBrush B(byte r, byte g, byte b) { var x = new SolidColorBrush(Color.FromRgb(r, g, b)); x.Freeze(); return x; }
-    static readonly Brush Off = B(138, 126, 112), Low = B(95, 216, 106), Mid = B(242, 201, 76), High = B(255, 78, 62);
+    static readonly SolidColorBrush Off = B(138, 126, 112), Low = B(95, 216, 106), Mid = B(242, 201, 76), High = B(255, 78, 62);
     public object Convert(object value, Type t, object p, System.Globalization.CultureInfo c)
     {
-        // The as-cast cannot yield null because every branch picks one of the SolidColorBrush
-        // fields.
-        var b = (value is int l ? l switch { -1 => Off, 0 => Low, 1 => Mid, _ => High } : Off) as SolidColorBrush;
-        if (p as string != "color") return b!;
-        return b!.Color;
+        var b = value is int l ? l switch { -1 => Off, 0 => Low, 1 => Mid, _ => High } : Off;
+        if (p as string != "color") return b;
+        return b.Color;
     }
     public object ConvertBack(object v, Type t, object p, System.Globalization.CultureInfo c) => throw new NotSupportedException();
 }
@@ -218,8 +216,7 @@ public sealed class ProgressWidthConverter : IMultiValueConverter
     {
         // The ratio is clamped to 0..1 before scaling: 1.4 with width 200 gives 200, 0.25 gives
         // 50; a missing or non-double input gives 0.
-        double r = v.Length >= 2 && v[0] is double x && v[1] is double w ? Math.Max(0, Math.Min(1, x)) * w : 0;
-        return r;
+        return v.Length >= 2 && v[0] is double x && v[1] is double w ? Math.Max(0, Math.Min(1, x)) * w : 0;
     }
     public object[] ConvertBack(object v, Type[] t, object p, System.Globalization.CultureInfo c) => throw new NotSupportedException();
 }

@@ -17,15 +17,15 @@ public sealed class FrameMarginConverter : System.Windows.Data.IMultiValueConver
     {
         // Parameter layout: theme window name, reference width, reference height, optional frame
         // kind that defaults to "win".
-        var construction = ((p as string) ?? "").Split('|');
+        var parts = ((p as string) ?? "").Split('|');
         double fw = v.Length > 1 && v[1] is double a ? a : 0;
         double bh = v.Length > 2 && v[2] is double b ? b : 0;
-        string frame = construction.Length > 3 ? construction[3] : "win";
+        string frame = parts.Length > 3 ? parts[3] : "win";
         System.Windows.Thickness? winrect = null;
         // Width and height are parsed culture-invariant, so the parameter needs a dot decimal
         // separator; a non-numeric part throws.
-        if (v[0] is ThemeAssets ta && construction.Length >= 3)
-            winrect = ta.Window(construction[0], double.Parse(construction[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(construction[2], System.Globalization.CultureInfo.InvariantCulture));
+        if (v[0] is ThemeAssets ta && parts.Length >= 3)
+            winrect = ta.Window(parts[0], double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture), double.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture));
         if (winrect is not { } win)
             return frame switch { "plate" => new Thickness(7, Math.Max(0, bh - 44), 7, 7), "text" => new Thickness(140, 0, 10, 0), _ => new Thickness(7) };
         // Window sides are fractions of the live size: Left 0.1 with width 300 gives 30.

@@ -52,7 +52,7 @@ public sealed class Sparkline : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
-        var data = (Values?.Cast<object>().Select(Convert.ToDouble).ToList() as List<double>) ?? new List<double>();
+        var data = Values?.Cast<object>().Select(Convert.ToDouble).ToList() ?? new List<double>();
         if (ActualWidth < 4 || ActualHeight < 4)
         {
             return;
